@@ -856,11 +856,11 @@ namespace evnoRia
 
 				base.DeleteSheet(operationId, sheetGID, prms, txn);
 
-				ralnedexPluginDefinitions.MeasurementData md = new ralnedexPluginDefinitions.MeasurementData();
-				md.ProjCode = ProjCode(operationId);
-				md.Operation = OpType.Delete;
 				foreach (DataRow dr in dtMsrmnts.Rows)
 				{
+					ralnedexPluginDefinitions.MeasurementData md = new ralnedexPluginDefinitions.MeasurementData();
+					md.ProjCode = ProjCode(operationId);
+					md.Operation = OpType.Delete;
 					md.Id = new Guid(dr["MSRMNTGID"].ToString());
 					DataRow[] drs = WPMsrmntsDT.Select(string.Format("MSRMNTGID = '{0}'", md.Id.ToString()));
 					foreach (var dr2 in drs)
