@@ -124,7 +124,7 @@ namespace ILVSLib
 				dr["Value"] = msrmnt.MSRMNTValue;
 				dt.Rows.Add(dr);
 			}
-			ps.SaveMeasurementWPs(operationId, dt, msrmnt, null);
+			ps.SaveMeasurementWPs(operationId, dt.GetChanges() ?? dt.Clone(), msrmnt, null);  //the new rows
 			ps.AfterMeasurementSave(new ProjectDomain(operationId), msrmnt, null);
 		}
 	}
