@@ -23,8 +23,7 @@ namespace exnServerHost
 			{
 				if (m_Datastore == null)
 				{
-					m_Datastore = Datastores.CreateDatastore(ConStr, ConnectionType.AdoNet);
-					InitializeProjectsDatabase(m_Datastore);
+					InitializeProjectsDatabase(base.Datastore);
 					CheckDB();
 				}
 				return m_Datastore;
