@@ -29,7 +29,7 @@ namespace ILVSLib
 		public static double s2d(string s)
 		{
 			double d;
-			return double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d) ? d : 0;
+			return double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out d) ? d : 0;
 		}
 		public static bool IsZero(double d) { return Math.Abs(d) < 1e-9; }
 		public static bool IsNull(object o) { return o == null || o == DBNull.Value; }

@@ -16,6 +16,9 @@ namespace ralnedexPlgInHost.Tests
 			Assert.Contains("WPBOQItemId", host.Db.CreateAndLoadDatatable("temp", "Select * From alcPMWP").Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName));
 			host.Db.ExecScript("Insert Into alcPMWP (WPGID, WPProjGID, WPBOQItemId) Values ('" + Guid.NewGuid() + "', '" + Guid.Empty + "', 7)");
 			Assert.ThrowsAny<Exception>(() => host.Db.ExecScript("Insert Into alcPMWP (WPGID, WPProjGID, WPBOQItemId) Values ('" + Guid.NewGuid() + "', '" + Guid.Empty + "', 7)"));
+			var other = ILVSLib.Datastores.Datastores.CreateDatastore("Data Source=" + host.Folder + ";Initial catalog=other", ILVSLib.Datastores.ConnectionType.AdoNet);
+			Assert.True(host.Projects.InitializeProjectsDatabase(other));
+			Assert.Contains("WPBOQItemId", other.CreateAndLoadDatatable("temp", "Select * From alcPMWP").Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName));
 
 			host.Db.ExecScript("Insert Into alcPMProjects (ProjGID, ProjCode) Values ('" + Guid.NewGuid() + "', 'ABC.P1'); Update alcDBStatus Set DBVersion = '1.006'");
 			host.Services = Program.Start(host.Folder);

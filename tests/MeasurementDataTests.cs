@@ -18,6 +18,7 @@ namespace ralnedexPlgInHost.Tests
 			var m1 = host.Measurement("Slab", "M2", 3, 10, new double[] { 1, 14, 9, 0 }, sheet);
 			var m2 = host.Measurement("Deck", "SQ FT", 3, 20, new double[] { 0, 0, 20, 0 }, sheet);
 			var m3 = host.Measurement("Bolts", "BOX", 1, 6, new double[] { 6, 0, 0, 0 }, sheet);
+			host.Db.ExecScript("Update alcPMMeasurements Set MSRMNTValue = Null Where MSRMNTGID = '" + m3 + "'");
 			var mds = host.Projects.GetMeasurements("P1", string.Join(",", m1, m2, m3, Guid.NewGuid())).ToDictionary(md => md.Id);
 
 			Assert.Equal(3, mds.Count);
@@ -27,7 +28,7 @@ namespace ralnedexPlgInHost.Tests
 			Assert.Equal(new[] { "EACH", "LM", "M2", "M3" }, md1.QntsUnits);
 			Assert.Equal("SF", mds[m2].Unit);
 			Assert.Equal(new[] { "EACH", "LF", "SF", "CF" }, mds[m2].QntsUnits);
-			Assert.Equal("EACH", mds[m3].Unit);
+			Assert.Equal(new object[] { "EACH", 0.0 }, new object[] { mds[m3].Unit, mds[m3].Quantity });
 			Assert.All(mds[m3].QntsUnits, u => Assert.Equal("EACH", u));
 
 			Assert.Null(host.Projects.GetMeasurements("NONE", m1.ToString()));
@@ -51,16 +52,18 @@ namespace ralnedexPlgInHost.Tests
 			var m2 = host.Measurement("Ramp", "M2", 3, 5, new double[] { 0, 0, 5, 0 }, Guid.NewGuid());
 			host.Projects.RelateMeasurementsToBOQItem(operationId, null, new[] { m1 }, new[] { "2=", "3=" }, false);
 			host.Projects.RelateMeasurementsToBOQItem(operationId, null, new[] { m2 }, new[] { "3=" }, false);
+			var unlinked = host.Measurement("Wall", "M2", 3, 7, new double[] { 0, 0, 7, 0 }, Guid.NewGuid());
 			var gone = Guid.NewGuid();
-			Func<MeasurementData[]> sent = () => new[] { Sent(m1, "Slab", 10, 3), Sent(m2, "Ramp", 4, 3), Sent(gone, "Gone", 1, 3) };
+			Func<MeasurementData[]> sent = () => new[] { Sent(m1, "Slab", 10, 3), Sent(m2, "Ramp", 4, 3), Sent(unlinked, "Wall", 7, 2), Sent(gone, "Gone", 1, 3) };
 
 			var passed = new List<MeasurementData>();
 			var indexes = new List<int>();
 			host.Projects.SynchronizeMeasurements(sent(), false, md => { passed.Add(md); return true; }, (total, i) => indexes.Add(i));
-			Assert.Equal(new[] { 0, 1, 2 }, indexes);
-			Assert.Equal(new[] { m2, gone }, passed.Select(md => md.Id));
+			Assert.Equal(new[] { 0, 1, 2, 3 }, indexes);
+			Assert.Equal(new[] { m2, unlinked, gone }, passed.Select(md => md.Id));
 			Assert.Equal(new object[] { OpType.Update, 5.0, OpType.Update, 5.0 }, new object[] { passed[0].Operation, passed[0].Quantity, passed[0].BOQItems[0].Operation, passed[0].BOQItems[0].Quantity });
-			Assert.Equal(OpType.Delete, passed[1].Operation);
+			Assert.Equal(new object[] { OpType.Update, OpType.Delete }, new object[] { passed[1].Operation, passed[1].BOQItems[0].Operation });
+			Assert.Equal(OpType.Delete, passed[2].Operation);
 			Assert.Equal(3, host.Links().Rows.Count);
 
 			Assert.ThrowsAny<Exception>(() => host.Projects.SynchronizeMeasurements(sent(), true, md => false, (total, i) => { }));

@@ -36,8 +36,8 @@ namespace evnoRia
 
 			dstr.ExecMultipleScripts(DBScript);
 			dstr.ExecScript(@"IF EXISTS (SELECT * FROM dbo.sysobjects WHERE id = OBJECT_ID('FK_alcPMWP_alcTMTrees'))  ALTER TABLE [dbo].[alcPMWP] DROP CONSTRAINT [FK_alcPMWP_alcTMTrees]");
-			Datastore.ExecScript("ALTER TABLE alcPMWP Add [WPBOQItemId] [int]  NOT NULL");
-			Datastore.ExecScript("ALTER TABLE [alcPMWP] ADD  CONSTRAINT [alcPMWP_RalnedexPlugin_I01] UNIQUE ( [WPProjGID], [WPBOQItemId] )");
+			dstr.ExecScript("ALTER TABLE alcPMWP Add [WPBOQItemId] [int]  NOT NULL");
+			dstr.ExecScript("ALTER TABLE [alcPMWP] ADD  CONSTRAINT [alcPMWP_RalnedexPlugin_I01] UNIQUE ( [WPProjGID], [WPBOQItemId] )");
 			dstr.ClearSchemaTables();
 
 			DBCreated(dstr);
@@ -136,7 +136,7 @@ namespace evnoRia
 				msrs[i].Description = dr["MSRMNTDescr"].ToString();
 				msrs[i].Notes = dr["MSRMNTComments"].ToString();
 				msrs[i].ProjCode = projectCode;
-				msrs[i].Quantity = Convert.ToDouble(dr["MSRMNTValue"].ToString());
+				msrs[i].Quantity = ilLIB.s2d(dr["MSRMNTValue"].ToString());
 				msrs[i].SetUnits(dr["MSRMNTUnit"].ToString());
 				for (int j = 0; j < 4; j++)
 				{
@@ -974,6 +974,7 @@ namespace evnoRia
 				else
 				{
 					boqItemData.Operation = OpType.Delete;
+					differ = true;
 				}
 			}
 			if (differ) md.Operation = OpType.Update;
