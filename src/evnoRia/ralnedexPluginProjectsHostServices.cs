@@ -176,10 +176,10 @@ namespace evnoRia
 		}
 		private List<WBSMeasurementItem> GetAssemblyWBSMeasurement(Guid operationId, object prms)
 		{
-			var nrmsModelParameters = GetRalnedexPluginParams(operationId, "GetAssemblyItems");
+			var pluginParams = GetRalnedexPluginParams(operationId, "GetAssemblyItems");
 
 			var items = new List<WBSMeasurementItem>();
-			foreach (var prm in nrmsModelParameters.Assembly.Parameters)
+			foreach (var prm in pluginParams.Assembly.Parameters)
 				if (prm.Measurements != null)
 				{
 					foreach (var msrmnt in prm.Measurements)
@@ -196,21 +196,21 @@ namespace evnoRia
 		}
 		public string AssemblyName(Guid operationId)
 		{
-			var nrmsModelParameters = GetRalnedexPluginParams(operationId, "GetAssemblyItems");
-			return nrmsModelParameters.Assembly.Name;
+			var pluginParams = GetRalnedexPluginParams(operationId, "GetAssemblyItems");
+			return pluginParams.Assembly.Name;
 		}
 		private List<WBSTreeItem> GetAssemblyItems(Guid operationId, object prms)
 		{
 			bool isForWBS = prms == null;
 			string pGuid = isForWBS ? Guid.Empty.ToString() : ilLIB.ReadToken("WPGID", prms.ToString(), ";");
-			var nrmsModelParameters = GetRalnedexPluginParams(operationId, "GetAssemblyItems");
+			var pluginParams = GetRalnedexPluginParams(operationId, "GetAssemblyItems");
 
 			var items = new List<WBSTreeItem>();
 
 			Guid gassembly = Guid.NewGuid();
 			if (isForWBS)
 			{
-				string assemblyDescr = nrmsModelParameters.Assembly.Description != "" ? nrmsModelParameters.Assembly.Description : nrmsModelParameters.Assembly.Name;
+				string assemblyDescr = pluginParams.Assembly.Description != "" ? pluginParams.Assembly.Description : pluginParams.Assembly.Name;
 				items.Add(new WBSTreeItem()
 				{
 					Id = 0,
@@ -220,7 +220,7 @@ namespace evnoRia
 					ObjParentGID = Guid.Empty
 				});
 			}
-			foreach (var prm in nrmsModelParameters.Assembly.Parameters)
+			foreach (var prm in pluginParams.Assembly.Parameters)
 			{
 				Guid gGroup = Guid.Empty;
 				if (isForWBS)
@@ -261,8 +261,8 @@ namespace evnoRia
 		}
 		private List<WBSTreeItem> GetAssemblyMeasurements(Guid operationId, object prms)
 		{
-			var nrmsModelParameters = GetRalnedexPluginParams(operationId, "GetAssemblyMeasurements");
-			string msrmntsIds = prms == null ? GetMeasurementsIds(nrmsModelParameters.Assembly) : "'" + EscapeSql(prms.ToString()) + "'";
+			var pluginParams = GetRalnedexPluginParams(operationId, "GetAssemblyMeasurements");
+			string msrmntsIds = prms == null ? GetMeasurementsIds(pluginParams.Assembly) : "'" + EscapeSql(prms.ToString()) + "'";
 			string lcSQL = string.Format(
 				@"Select * From alcPMMeasurements Where (MSRMNTProjGID = '{0}') and (MSRMNTGID in ({1}))", ProjGID, msrmntsIds);
 			DataTable dt = Datastore.CreateAndLoadDatatable("temp", lcSQL);
@@ -286,7 +286,7 @@ namespace evnoRia
 				MeasurementVisible = 1
 			});
 			var items = wis.ToList();
-			foreach (var prm in nrmsModelParameters.Assembly.Parameters)
+			foreach (var prm in pluginParams.Assembly.Parameters)
 				if (prm.Measurements != null)
 				{
 					foreach (var apm in prm.Measurements)
@@ -309,13 +309,13 @@ namespace evnoRia
 		}
 		private List<BOQItem> GetBOQItems(Guid operationId)
 		{
-			var params1 = GetRalnedexPluginParams(operationId, "GetBOQItems");
-			if (params1.OpType == ralnedexOperationType.notMeasurementsOfAssembly)
+			var pluginParams = GetRalnedexPluginParams(operationId, "GetBOQItems");
+			if (pluginParams.OpType == ralnedexOperationType.notMeasurementsOfAssembly)
 			{
 				ilLIB.ThrowExceptionNIY("GetBOQItems");
 				return null;
 			}
-			var boqItems = params1.Items;
+			var boqItems = pluginParams.Items;
 			if (boqItems != null && boqItems.Length > 0)
 			{
 				bool isItemsUpdated = false;
@@ -351,8 +351,8 @@ namespace evnoRia
 			/*
 			 * Called from application.UpdateWPsTable()
 			 */
-			var params1 = GetRalnedexPluginParams(operationId, "UpdateWPsTable");
-			if (params1.OpType == ralnedexOperationType.notMeasurementsOfAssembly) return;
+			var pluginParams = GetRalnedexPluginParams(operationId, "UpdateWPsTable");
+			if (pluginParams.OpType == ralnedexOperationType.notMeasurementsOfAssembly) return;
 			var boqItems = GetBOQItems(operationId);
 			if (boqItems.Count == 0) return;
 			DataTable dt = Datastore.CreateAndLoadDatatable("WPs", string.Format("Select * From alcPMWP Where WPProjGID = '{0}'", ProjGID));
@@ -383,8 +383,8 @@ namespace evnoRia
 		}
 		private void SetParents(Guid operationId)
 		{
-			var params1 = GetRalnedexPluginParams(operationId, "SetParents");
-			if (params1.OpType == ralnedexOperationType.notMeasurementsOfAssembly) return;
+			var pluginParams = GetRalnedexPluginParams(operationId, "SetParents");
+			if (pluginParams.OpType == ralnedexOperationType.notMeasurementsOfAssembly) return;
 			var boqItems = GetBOQItems(operationId);
 			foreach (var item in boqItems)
 			{
@@ -442,8 +442,8 @@ namespace evnoRia
 			/*
 			 * Called from application layer
 			 */
-			var nrmsModelParameters = GetRalnedexPluginParams(operationId, "LoadWBS");
-			if (nrmsModelParameters.OpType == ralnedexOperationType.notMeasurementsOfAssembly) return LoadAssemblyItems(operationId, prms);
+			var pluginParams = GetRalnedexPluginParams(operationId, "LoadWBS");
+			if (pluginParams.OpType == ralnedexOperationType.notMeasurementsOfAssembly) return LoadAssemblyItems(operationId, prms);
 			//
 			DataTable dt = null;
 			if (prms != null)
@@ -508,8 +508,8 @@ namespace evnoRia
 		}
 		public override void SaveWBS(Guid operationId, DataTable dt, object prms, object txn)
 		{
-			var params1 = GetRalnedexPluginParams(operationId, "SaveWBS");
-			if (params1.OpType == ralnedexOperationType.notMeasurementsOfAssembly) return;
+			var pluginParams = GetRalnedexPluginParams(operationId, "SaveWBS");
+			if (pluginParams.OpType == ralnedexOperationType.notMeasurementsOfAssembly) return;
 			if (prms == null || (prms.ToString() != "DuplicatingProject" && prms.ToString() != "ImportingProject")) return;
 			//
 			Datastore.UpdateDB(dt, "alcPMWP", Datastore.GetCommands(dt, "alcPMWP", "WPProjGID,WPGID", ""), txn);
@@ -520,16 +520,16 @@ namespace evnoRia
 			 * WIs : WBS Items
 			 * Returned string is to be appended on where
 			 */
-			var nrmsModelParameters = GetRalnedexPluginParams(operationId, "UpdateWPsTable");
-			if (nrmsModelParameters.OpType == ralnedexOperationType.notMeasurementsOfAssembly)
+			var pluginParams = GetRalnedexPluginParams(operationId, "UpdateWPsTable");
+			if (pluginParams.OpType == ralnedexOperationType.notMeasurementsOfAssembly)
 			{
 				ilLIB.ThrowExceptionNIY("GetWIs");
 				return "";
 			}
-			var nrmsModelItems = GetBOQItems(operationId);
-			if (nrmsModelItems.Count > 50 || nrmsModelItems.Count == 0) return "";
+			var boqItems = GetBOQItems(operationId);
+			if (boqItems.Count > 50 || boqItems.Count == 0) return "";
 			string strIN = "";
-			foreach (var bi in nrmsModelItems)
+			foreach (var bi in boqItems)
 			{
 				if (strIN != "") strIN += ",";
 				strIN += "'" + bi.WPGID.ToString() + "'";
@@ -563,8 +563,8 @@ namespace evnoRia
 		}
 		public override DataTable LoadWBSMeasurementsTree(Guid operationId, object prms, object txn = null)
 		{
-			var params1 = GetRalnedexPluginParams(operationId, "LoadWBSMeasurementsTree");
-			if (params1.OpType == ralnedexOperationType.notMeasurementsOfAssembly) return LoadAssemblyMeasurementsTree(operationId, prms);
+			var pluginParams = GetRalnedexPluginParams(operationId, "LoadWBSMeasurementsTree");
+			if (pluginParams.OpType == ralnedexOperationType.notMeasurementsOfAssembly) return LoadAssemblyMeasurementsTree(operationId, prms);
 			//
 			string lcSQL;
 			DataTable dt = null;
@@ -651,8 +651,8 @@ namespace evnoRia
 			/*
 			 * This method loads the WBS items defining the measurents
 			 */
-			var params1 = GetRalnedexPluginParams(operationId, "LoadMeasurementWPs");
-			if (params1.OpType == ralnedexOperationType.notMeasurementsOfAssembly)
+			var pluginParams = GetRalnedexPluginParams(operationId, "LoadMeasurementWPs");
+			if (pluginParams.OpType == ralnedexOperationType.notMeasurementsOfAssembly)
 			{
 				DataTable dt1 = ilLIB.ToDataTable(GetAssemblyWBSMeasurement(operationId, prms), DataItem.MG_GetMsrmntWPs.ToString());
 				if (dt1 == null) dt1 = ilLIB.TableFromObject(typeof(WBSMeasurementItem), DataItem.MG_GetMsrmntWPs.ToString());
@@ -714,24 +714,24 @@ namespace evnoRia
 		}
 		public override void AfterMeasurementSave(IProjectDomain projectDomain, HostServices.IMeasurement msrmnt, object txn)
 		{
-			var params1 = GetRalnedexPluginParams(projectDomain.OperationId, "AfterMeasurementSave");
-			if (params1.OpType == ralnedexOperationType.notMeasurementsOfAssembly)
+			var pluginParams = GetRalnedexPluginParams(projectDomain.OperationId, "AfterMeasurementSave");
+			if (pluginParams.OpType == ralnedexOperationType.notMeasurementsOfAssembly)
 			{
-				params1.m_UpdateAssemblyParametersValues.Invoke(params1.Assembly);
+				pluginParams.m_UpdateAssemblyParametersValues.Invoke(pluginParams.Assembly);
 			}
 		}
 		private void SaveMeasurementInAssembly(Guid operationId, DataTable dt, object prms)
 		{
 			HostServices.IMeasurement msrmnt = prms as IMeasurement;
 			if (msrmnt == null) return;
-			var params1 = GetRalnedexPluginParams(operationId, "SaveMeasurementInAssembly");
+			var pluginParams = GetRalnedexPluginParams(operationId, "SaveMeasurementInAssembly");
 
 			foreach (DataRow dr in dt.Rows)
 			{
 				var prmId = (dr.RowState != DataRowState.Deleted
 							? new Guid(dr["WPGID"].ToString())
 							: new Guid(dr["WPGID", DataRowVersion.Original].ToString()));
-				var prm = params1.Assembly.Parameters.ToList().Find(x => x.Id == prmId);
+				var prm = pluginParams.Assembly.Parameters.ToList().Find(x => x.Id == prmId);
 				if (prm.Measurements == null)
 					prm.Measurements = new AssemblyParameterMeasurement[] { };
 				AssemblyParameterMeasurement apm = null;
@@ -769,8 +769,8 @@ namespace evnoRia
 			 * This function is called after the save of a new measurement relation or modified measurement attributes
 			 */
 
-			var params1 = GetRalnedexPluginParams(operationId, "SaveMeasurementWPs");
-			if (params1.OpType == ralnedexOperationType.notMeasurementsOfAssembly)
+			var pluginParams = GetRalnedexPluginParams(operationId, "SaveMeasurementWPs");
+			if (pluginParams.OpType == ralnedexOperationType.notMeasurementsOfAssembly)
 			{
 				SaveMeasurementInAssembly(operationId, dt, prms);
 			}
@@ -823,7 +823,7 @@ namespace evnoRia
 					bool saveMeasurement = !ilLIB.AppFlags.EnableWPs || md.BOQItems.Count > 0;
 					if (saveMeasurement)
 					{
-						if (params1.m_UpdateMsrmnt != null && !params1.m_UpdateMsrmnt.Invoke(md))
+						if (pluginParams.m_UpdateMsrmnt != null && !pluginParams.m_UpdateMsrmnt.Invoke(md))
 						{
 							ilLIB.MessageException("");
 						}
@@ -833,8 +833,8 @@ namespace evnoRia
 		}
 		public override void SaveMeasurementInstancesWPs(Guid operationId, DataTable dt, object prms, object txn)
 		{
-			var params1 = GetRalnedexPluginParams(operationId, "SaveMeasurementWPs");
-			if (params1.OpType == ralnedexOperationType.notMeasurementsOfAssembly) return;
+			var pluginParams = GetRalnedexPluginParams(operationId, "SaveMeasurementWPs");
+			if (pluginParams.OpType == ralnedexOperationType.notMeasurementsOfAssembly) return;
 			base.SaveMeasurementInstancesWPs(operationId, dt, prms, txn);
 		}
 		public override void DeleteSheet(Guid operationId, Guid sheetGID, object prms, object txn)
@@ -1033,8 +1033,8 @@ namespace evnoRia
 		public override string AdjustProjCode(Guid operationId, DataSet sourceDs)
 		{
 			string projCode = base.AdjustProjCode(operationId, sourceDs);
-			var params1 = GetRalnedexPluginParams(operationId, "AdjustProjCode");
-			params1.ProjectCode = projCode;
+			var pluginParams = GetRalnedexPluginParams(operationId, "AdjustProjCode");
+			pluginParams.ProjectCode = projCode;
 			return projCode;
 		}
 		public override bool ImportProject(Guid operationId, string projectCode, string fileName)
@@ -1043,8 +1043,8 @@ namespace evnoRia
 			ds.ReadXml(fileName, XmlReadMode.ReadSchema);
 			if (ds.Tables.Count == 0) return false;
 
-			var params1 = GetRalnedexPluginParams(operationId, "AdjustProjCode");
-			params1.ProjectCode = projectCode;
+			var pluginParams = GetRalnedexPluginParams(operationId, "AdjustProjCode");
+			pluginParams.ProjectCode = projectCode;
 			var oldCursor = Cursor.Current;
 			try
 			{
@@ -1058,7 +1058,7 @@ namespace evnoRia
 			}
 			finally { Cursor.Current = oldCursor; }
 			
-			ds.Tables["alcPMProjects"].Rows[0]["ProjCode"] = params1.ProjectCode;
+			ds.Tables["alcPMProjects"].Rows[0]["ProjCode"] = pluginParams.ProjectCode;
 			SaveProjectTables(operationId, ds, "ImportingProject", null);
 			return true;
 		}
@@ -1075,12 +1075,12 @@ namespace evnoRia
 			stored = false;  //No more action shoul be done. // WBS load call is stored = false, and must be stored at caller
 			if (string.Compare(dt.TableName, "alcPMWP", true) == 0)  //This should be called only in Prices import from app
 			{
-				var params1 = extraPrms as BOQItemUpdate[];
-				if (params1 == null || params1.Length == 0) return;
+				var boqItemUpdates = extraPrms as BOQItemUpdate[];
+				if (boqItemUpdates == null || boqItemUpdates.Length == 0) return;
 				foreach (DataRow dr in dt.Rows)
 				{
 					var oldBOQItemId = ilLIB.ToInt(dr["WPBOQItemId"], 0);
-					foreach (var item in params1)
+					foreach (var item in boqItemUpdates)
 						if (item.OldId == oldBOQItemId)
 						{
 							dr["WPBOQItemId"] = item.NewId;
