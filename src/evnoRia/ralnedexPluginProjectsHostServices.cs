@@ -105,8 +105,8 @@ namespace evnoRia
 		}
 		public void SynchronizeMsrmntQuantity(ralnedexPluginDefinitions.MeasurementData md, DataRow dr)
 		{
-			int condition = dr["MSRMNTType"].ToString().ToIntegerV2();
-			if (condition >= 1 && condition <= 4) md.Qnts[condition - 1] = md.Quantity;
+			int msrmntType = dr["MSRMNTType"].ToString().ToIntegerV2();
+			if (msrmntType >= 1 && msrmntType <= 4) md.Qnts[msrmntType - 1] = md.Quantity;
 		}
 		public ralnedexPluginDefinitions.MeasurementData[] GetMeasurements(string projectCode, string measurementsIds)
 		{
