@@ -94,8 +94,7 @@ namespace evnoRia
 		{
 			var opSpec = Operations.GetOperationData(operationId);
 			if (opSpec == null) ilLIB.ThrowExceptionSNH(string.Format("{0} OperationSpec is null ({1})", calledFrom, operationId.ToString()));
-			var prms = opSpec.Data as ralnedexPluginParams;
-			return prms;
+			return opSpec.Data as ralnedexPluginParams;
 		}
 		private string GetProjectId(string projCode)
 		{
@@ -889,8 +888,7 @@ namespace evnoRia
 				int boqItemId = Convert.ToInt32(ilStandardLIB.StrUpToToken(ref boqItem, "="));
 				if (boqItemId <= 0) continue;
 				string query = string.Format(@"Select WPGID From alcPMWP Where (WPProjGID = '{0}') and (WPBOQItemId = {1})", ProjGID, boqItemId);
-				DataTable dt;
-				dt = dt = Datastore.CreateAndLoadDatatable("Temp", query);
+				DataTable dt = Datastore.CreateAndLoadDatatable("Temp", query);
 				string pWPGID = "";
 
 				if (dt.Rows.Count == 1) pWPGID = dt.Rows[0]["WPGID"].ToString();
@@ -1028,7 +1026,7 @@ namespace evnoRia
 		}
 		public override void AdjustTablesForExport(HostServices.Services svDestination)
 		{
-			((HostServices.Service)svDestination.ProjectsHostServices).Datastore.ExecScript("ALTER TABLE alcPMWP Add [WPBOQItemId] [int]");
+			svDestination.ProjectsHostServices.Datastore.ExecScript("ALTER TABLE alcPMWP Add [WPBOQItemId] [int]");
 		}
 		public override string AdjustProjCode(Guid operationId, DataSet sourceDs)
 		{
